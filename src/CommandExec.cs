@@ -1,0 +1,71 @@
+using System.Diagnostics;
+
+namespace BradaVia.P4Vs
+{
+    public interface ICmdExec
+    {
+        int Exec(string cmd, string args, string cwd, out string result, out string errors);
+        int Exec(string cmd, string args, string cwd);
+        void Start(string cmd, string args, string cwd);
+    }
+
+    class CommandExec : ICmdExec
+    {
+        private readonly ILogger log;
+
+        public CommandExec( ILogger log  )
+        {
+            this.log = log;
+        }
+
+        public int Exec(string cmd, string args, string cwd, out string result, out string errors)
+        {
+            log.WriteLine((int)TraceLevel.Info, "Executing: {0} {1}" , cmd , args);
+
+            var procstart = new System.Diagnostics.ProcessStartInfo( cmd, args);
+            procstart.CreateNoWindow = true;
+            procstart.RedirectStandardOutput = true;
+            procstart.RedirectStandardError = true;
+            procstart.UseShellExecute = false;
+            procstart.WorkingDirectory = cwd;
+
+            var proc = System.Diagnostics.Process.Start(procstart);
+            // Both streams are read only after exit; output large enough to fill a pipe buffer
+            // would block the child and this wait.
+            proc.WaitForExit();
+            result = proc.StandardOutput.ReadToEnd();
+            errors = proc.StandardError.ReadToEnd();
+            return proc.ExitCode;
+        }
+
+        /// <summary>
+        /// Logs stdout as verbose and any stderr as an error, returning only the exit code.
+        /// </summary>
+        public int Exec(string cmd, string args, string cwd)
+        {
+            string result;
+            string errors;
+            var retval = Exec( cmd , args , cwd , out result , out errors );
+            log.WriteLine((int)TraceLevel.Verbose , result);
+            if ( errors.Length > 0 ) log.WriteLine((int) TraceLevel.Error , errors);
+            return retval;
+        }
+
+        /// <summary>
+        /// Fire-and-forget for GUI tools: no wait, and the redirected output is never read.
+        /// </summary>
+        public void Start(string cmd, string args, string cwd)
+        {
+            log.WriteLine((int)TraceLevel.Info , "Executing: {0} {1}" , cmd , args);
+
+            var procstart = new System.Diagnostics.ProcessStartInfo( cmd, args);
+            procstart.CreateNoWindow = true;
+            procstart.RedirectStandardOutput = true;
+            procstart.RedirectStandardError = true;
+            procstart.UseShellExecute = false;
+            procstart.WorkingDirectory = cwd;
+
+            Process.Start(procstart);
+        }
+    }
+}
