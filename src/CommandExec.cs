@@ -30,11 +30,12 @@ namespace BradaVia.P4Vs
             procstart.WorkingDirectory = cwd;
 
             var proc = System.Diagnostics.Process.Start(procstart);
-            // Both streams are read only after exit; output large enough to fill a pipe buffer
-            // would block the child and this wait.
-            proc.WaitForExit();
+            // Stderr is read in the background while stdout is read, both before the wait, so a
+            // child that fills either pipe buffer is never blocked.
+            var errorsRead = proc.StandardError.ReadToEndAsync();
             result = proc.StandardOutput.ReadToEnd();
-            errors = proc.StandardError.ReadToEnd();
+            errors = errorsRead.Result;
+            proc.WaitForExit();
             return proc.ExitCode;
         }
 

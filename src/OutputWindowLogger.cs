@@ -1,8 +1,8 @@
 using Microsoft.VisualStudio.Shell.Interop;
 namespace BradaVia.P4Vs {
     /// <summary>
-    /// Writes to a Visual Studio output pane, dropping any message whose level is below the
-    /// threshold given at construction.
+    /// Writes to a Visual Studio output pane, dropping any message whose TraceLevel is above the
+    /// threshold given at construction (less severe than it).
     /// </summary>
     internal class OutputWindowLogger : ILogger {
         private readonly IVsOutputWindowPane outputPane;
@@ -15,8 +15,8 @@ namespace BradaVia.P4Vs {
         }
         #region ILogger Members
         public void WriteLine ( int level, string format, params object[] args ) {
-            // Lower numbers are less severe; a level equal to errorLevel is still written.
-            if (level >= errorLevel) {
+            // Lower TraceLevel numbers are more severe; a level equal to errorLevel is still written.
+            if (level <= errorLevel) {
                 // Format is called even with no args, so braces in a literal message must be
                 // doubled or string.Format throws.
                 string message = string.Format ( format, args );
@@ -29,7 +29,7 @@ namespace BradaVia.P4Vs {
             }
         }
         public void Write ( int level, string format, params object[] args ) {
-            if (level >= errorLevel) {
+            if (level <= errorLevel) {
                 string message = string.Format ( format, args );
                 outputPane.OutputString ( message );
 
