@@ -72,6 +72,38 @@ namespace BradaVia.P4Vs {
             Trace.WriteLine ( string.Format ( CultureInfo.CurrentCulture, "Entering constructor for: {0}", ToString () ) );
         }
         private IVsOutputWindowPane errorPane;
+        /// <summary>
+        ///     Initialization of the package; this method is called right after the package is sited, so this is the place
+        ///     where you can put all the initialization code that relies on services provided by Visual Studio.
+        /// </summary>
+        protected override void Initialize () {
+            base.Initialize ();
+            var outputWindow = ( IVsOutputWindow ) GetService ( typeof ( SVsOutputWindow ) );
+            Guid paneGuid = outputPaneGuid;
+            outputWindow.CreatePane ( ref paneGuid, "P4Vs", 1, 1 );
+            outputWindow.GetPane ( ref paneGuid, out outputPane );
+            paneGuid = errorPaneGuid;
+            outputWindow.CreatePane ( ref paneGuid, "P4Vs Errors", 1, 1 );
+            outputWindow.GetPane ( ref paneGuid, out errorPane );
+            logger = new MultiLogger ();
+            logger.Add ( new OutputWindowLogger ( outputPane, ( int ) TraceLevel.Verbose, false ) );
+            logger.Add ( new OutputWindowLogger ( errorPane, ( int ) TraceLevel.Error, true ) );
+            exec = new CommandExec ( logger );
+            wrapper = new External.PerforceCmds ( exec, logger );
+            wrapper.CheckInstallation ();
+            docTable = ( IVsRunningDocumentTable ) GetService ( typeof ( SVsRunningDocumentTable ) );
+            docTable.AdviseRunningDocTableEvents ( this, out docTableCookie );
+            trackDocs = ( IVsTrackProjectDocuments2 ) GetService ( typeof ( SVsTrackProjectDocuments ) );
+            trackDocs.AdviseTrackProjectDocumentsEvents ( this, out trackDocsCookie );
+            // The DTE event objects are kept in fields: once collected they raise no more events.
+            dte = ( DTE2 ) GetService ( typeof ( DTE ) );
+            events = ( Events2 ) dte.Events;
+            solutionEvents = events.SolutionEvents;
+            projectEvents = events.ProjectItemsEvents;
+            solutionEvents.ProjectAdded += solutionEvents_ProjectAdded;
+            projectEvents.ItemAdded += projectEvents_ItemAdded;
+            OleCommandHandlerGenerator.GenerateCommands ( ( IMenuCommandService ) GetService ( typeof ( IMenuCommandService ) ), this );
+        }
         private void projectEvents_ItemAdded ( ProjectItem ProjectItem ) {
             AddItem ( ProjectItem );
         }
@@ -169,7 +201,7 @@ namespace BradaVia.P4Vs {
 
         public int OnAfterRemoveFiles ( int cProjects, int cFiles, IVsProject[] rgpProjects, int[] rgFirstIndices,
                                         string[] rgpszMkDocuments, VSREMOVEFILEFLAGS[] rgFlags ) {
-            // Level 0 is the lowest, so it only reaches loggers whose threshold is 0 or less.
+            // Level 0 (TraceLevel.Off) is at or below every threshold, so every logger writes it.
             logger.WriteLine ( 0, "Got remove for {0} files.", cFiles );
             
             var sb = new System.Text.StringBuilder();
