@@ -59,7 +59,7 @@ namespace BradaVia.P4Vs.Tests {
         [Fact]
         public void RenamedFileFollowsInPerforceKeepingTheLocalContent () {
             var old = Submitted ( "old.cs" )[ 0 ];
-            P4 ( "edit \"" + old + "\"" );
+            File.SetAttributes ( old, FileAttributes.Normal );
             File.WriteAllText ( old, "changed" );
             var renamed = Path.Combine ( Dir, "new.cs" );
             Host.Run ( "rename", old, renamed );
