@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -66,14 +65,9 @@ namespace BradaVia.P4Vs.Tests {
 
         /// <summary>Runs the p4 stand-in as a user would and gives what it printed.</summary>
         protected static string P4 ( string args ) {
-            var start = new ProcessStartInfo ( Path.Combine ( Stubs, "p4.exe" ), args ) {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
-            using (var p = Process.Start ( start )) {
-                var text = p.StandardOutput.ReadToEnd () + p.StandardError.ReadToEnd ();
-                p.WaitForExit ();
-                return text;
-            }
+            string output, errors;
+            new CommandExec ( new MultiLogger () ).Exec ( Path.Combine ( Stubs, "p4.exe" ), args, Path.GetTempPath (), out output, out errors );
+            return output + errors;
         }
 
         /// <summary>The action a file is opened for, "depot" for a file in the depot and not opened, or "none".</summary>
