@@ -29,14 +29,16 @@ namespace BradaVia.P4Vs
             procstart.UseShellExecute = false;
             procstart.WorkingDirectory = cwd;
 
-            var proc = System.Diagnostics.Process.Start(procstart);
-            // Stderr is read in the background while stdout is read, both before the wait, so a
-            // child that fills either pipe buffer is never blocked.
-            var errorsRead = proc.StandardError.ReadToEndAsync();
-            result = proc.StandardOutput.ReadToEnd();
-            errors = errorsRead.Result;
-            proc.WaitForExit();
-            return proc.ExitCode;
+            using (var proc = System.Diagnostics.Process.Start(procstart))
+            {
+                // Stderr is read in the background while stdout is read, both before the wait, so a
+                // child that fills either pipe buffer is never blocked.
+                var errorsRead = proc.StandardError.ReadToEndAsync();
+                result = proc.StandardOutput.ReadToEnd();
+                errors = errorsRead.Result;
+                proc.WaitForExit();
+                return proc.ExitCode;
+            }
         }
 
         /// <summary>
@@ -53,7 +55,7 @@ namespace BradaVia.P4Vs
         }
 
         /// <summary>
-        /// Fire-and-forget for GUI tools: no wait, and the redirected output is never read.
+        /// Fire-and-forget for GUI tools: no wait, and no output redirected, as none is read.
         /// </summary>
         public void Start(string cmd, string args, string cwd)
         {
@@ -61,12 +63,12 @@ namespace BradaVia.P4Vs
 
             var procstart = new System.Diagnostics.ProcessStartInfo( cmd, args);
             procstart.CreateNoWindow = true;
-            procstart.RedirectStandardOutput = true;
-            procstart.RedirectStandardError = true;
+            procstart.RedirectStandardOutput = false;
+            procstart.RedirectStandardError = false;
             procstart.UseShellExecute = false;
             procstart.WorkingDirectory = cwd;
 
-            Process.Start(procstart);
+            Process.Start(procstart).Dispose();
         }
     }
 }
