@@ -29,7 +29,21 @@ namespace BradaVia.P4Vs
             procstart.UseShellExecute = false;
             procstart.WorkingDirectory = cwd;
 
-            using (var proc = System.Diagnostics.Process.Start(procstart))
+            Process proc;
+            try
+            {
+                proc = System.Diagnostics.Process.Start(procstart);
+            }
+            catch (System.ComponentModel.Win32Exception e)
+            {
+                // The command could not be started (not installed, or no such folder): a failure
+                // like any other, not an exception out of the package's load or a save.
+                result = "";
+                errors = e.Message;
+                return -1;
+            }
+
+            using (proc)
             {
                 // Stderr is read in the background while stdout is read, both before the wait, so a
                 // child that fills either pipe buffer is never blocked.

@@ -21,6 +21,16 @@ namespace BradaVia.P4Vs.Tests {
             Assert.Contains ( "P4Vs Errors came to the front", output );
             Assert.Contains ( "P4Vs: Executing: p4.exe info", output );
             Assert.DoesNotContain ( "P4Vs Errors: Executing", output );
+
+            var path = Environment.GetEnvironmentVariable ( "PATH" );
+            Environment.SetEnvironmentVariable ( "PATH", path.Replace ( Stubs + Path.PathSeparator, "" ) );
+            try {
+                host = new VsHost.Host ();
+                host.Load ();
+            } finally {
+                Environment.SetEnvironmentVariable ( "PATH", path );
+            }
+            Assert.Contains ( "P4Vs Errors: Error executing p4.exe", host.Output.ToString () );
         }
 
         [Fact]
