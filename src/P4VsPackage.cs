@@ -40,9 +40,9 @@ namespace BradaVia.P4Vs {
     [ProvideLoadKey ( "Standard", "9.0", "P4Vs", "bradaVia", 104 )]
     // This attribute is needed to let the shell know that this package exposes some menus.
     [ProvideMenuResource ( 1000, 1 )]
-    [Guid ( "90809389-0fcf-4fba-a07c-5e1de751eacb" )]
+    [Guid ( GuidList.guidP4VsPkgString )]
     [InstalledProductRegistration ( false, "#110", "#112", "1.0", IconResourceID = 400 )]
-    [ProvideAutoLoad ( "{f1536ef8-92ec-443c-9ed7-fdadf150da82}" )]
+    [ProvideAutoLoad ( UIContextGuids80.SolutionExists )]
     [SuppressMessage ( "Microsoft.Naming", "CA1716" )]
     public sealed class P4VsPackage : Package, IVsRunningDocTableEvents3, IVsTrackProjectDocumentsEvents2 {
         private IVsRunningDocumentTable docTable;
@@ -273,10 +273,10 @@ namespace BradaVia.P4Vs {
 
 #pragma warning disable 169
         /// <summary>
-        /// Command IDs 256 to 264 in this group must match the menu resource; the generator finds
-        /// these handlers by this attribute, which is why they may look unused.
+        /// The command IDs (PkgCmdIDList) in this group must match the menu resource; the generator
+        /// finds these handlers by this attribute, which is why they may look unused.
         /// </summary>
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 256u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4Diff)]
         private void DiffItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( false );
             // Threshold 2 asks for confirmation only when two or more files are selected, since
@@ -286,7 +286,7 @@ namespace BradaVia.P4Vs {
             }
         }
 
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 257u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4History)]
         private void HistoryItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( false );
             if (CheckItemCount ( items, "get history for {0} files", 2 )) {
@@ -294,7 +294,7 @@ namespace BradaVia.P4Vs {
             }
         }
 
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 258u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4Win)]
         private void WinItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( false );
             if (CheckItemCount ( items, "open p4win for {0} files", 2 )) {
@@ -302,7 +302,7 @@ namespace BradaVia.P4Vs {
             }
         }
 
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 263u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4Revert)]
         private void RevertItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( false );
             // Revert and delete are destructive, so even a single file needs confirmation.
@@ -311,7 +311,7 @@ namespace BradaVia.P4Vs {
             }
         }
 
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 264u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4Delete)]
         private void DeleteItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( false );
             if (CheckItemCount ( items, "delete {0} files", 1 )) {
@@ -319,7 +319,7 @@ namespace BradaVia.P4Vs {
             }
         }
 
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 260u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4Edit)]
         private void EditItemCallback ( object sender, EventArgs e ) {
             // Edit and add act without confirmation and include child items such as dependent
             // files.
@@ -327,19 +327,19 @@ namespace BradaVia.P4Vs {
             items.ForEach ( wrapper.OpenForEdit );
         }
 
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 262u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4EditTree)]
         private void EditTreeItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelectionTree ();
             items.ForEach ( wrapper.OpenForEdit );
         }
         
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 261u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4AddTree)]
         private void AddTreeItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelectionTree ();
             items.ForEach ( wrapper.AddFile );
         }
         
-        [OleCommandHandler("36b378e6-ff11-4c51-9d72-5dc43c8772e9", 259u)]
+        [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4Add)]
         private void AddItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( true );
             items.ForEach ( wrapper.AddFile );
@@ -368,7 +368,7 @@ namespace BradaVia.P4Vs {
 
         private List<string> GetSolutionSelection ( bool includeSubItems ) {
             // Looks up the Solution Explorer window by its tool window GUID.
-            EnvDTE.Window w = dte.Windows.Item ( "{3AE79031-E1BC-11D0-8F78-00A0C9110057}" );
+            EnvDTE.Window w = dte.Windows.Item ( EnvDTE.Constants.vsWindowKindSolutionExplorer );
             Debug.Assert ( w != null, "We should always have a valid solution explorer!" );
             UIHierarchy hier = ( UIHierarchy ) w.Object;
             Debug.Assert ( w != null, "hier is null" );
@@ -403,7 +403,7 @@ namespace BradaVia.P4Vs {
             return result;
         }
         private List<string> GetSolutionSelectionTree () {
-            EnvDTE.Window w = dte.Windows.Item ( "{3AE79031-E1BC-11D0-8F78-00A0C9110057}" );
+            EnvDTE.Window w = dte.Windows.Item ( EnvDTE.Constants.vsWindowKindSolutionExplorer );
             Debug.Assert ( w != null, "We should always have a valid solution explorer!" );
             UIHierarchy hier = ( UIHierarchy ) w.Object;
             Debug.Assert ( w != null, "hier is null" );
