@@ -13,6 +13,7 @@ using BradaVia.P4Vs;
 using BradaVia.P4Vs.Common;
 using EnvDTE;
 using EnvDTE80;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 #endregion
@@ -201,8 +202,8 @@ namespace BradaVia.P4Vs {
 
         public int OnAfterRemoveFiles ( int cProjects, int cFiles, IVsProject[] rgpProjects, int[] rgFirstIndices,
                                         string[] rgpszMkDocuments, VSREMOVEFILEFLAGS[] rgFlags ) {
-            // Level 0 (TraceLevel.Off) is at or below every threshold, so every logger writes it.
-            logger.WriteLine ( 0, "Got remove for {0} files.", cFiles );
+            // TraceLevel.Off (0) is at or below every threshold, so every logger writes it.
+            logger.WriteLine ( ( int ) TraceLevel.Off, "Got remove for {0} files.", cFiles );
             
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("Do you wish to delete the following files from perforce?");
@@ -238,7 +239,7 @@ namespace BradaVia.P4Vs {
 
         public int OnAfterRenameFiles ( int cProjects, int cFiles, IVsProject[] rgpProjects, int[] rgFirstIndices,
                                         string[] rgszMkOldNames, string[] rgszMkNewNames, VSRENAMEFILEFLAGS[] rgFlags ) {
-            logger.WriteLine ( 0, "Got rename for {0} files.", cFiles );
+            logger.WriteLine ( ( int ) TraceLevel.Off, "Got rename for {0} files.", cFiles );
             // Old and new name arrays are parallel; entry i of each describes the same file.
             for (int i = 0; i < cFiles; i++) {
                 wrapper.RenameFile ( rgszMkOldNames[ i ], rgszMkNewNames[ i ] );
@@ -359,8 +360,8 @@ namespace BradaVia.P4Vs {
                 uiShell.ShowMessageBox ( 0, ref clsid, "P4VsPkg", string.Format ( CultureInfo.CurrentCulture, "Request to {0}. Press OK to proceed.", message ), string.Empty, 0, OLEMSGBUTTON.OLEMSGBUTTON_OKCANCEL,
                                          OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_SECOND, OLEMSGICON.OLEMSGICON_WARNING, 0,
                                          out result );
-                // A result of 1 is the OK button; Cancel or closing the box gives false.
-                return ( result == 1 );
+                // Cancel or closing the box gives false.
+                return ( result == ( int ) VSConstants.MessageBoxResult.IDOK );
             } else {
                 return true;
             }
