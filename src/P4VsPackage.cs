@@ -52,7 +52,7 @@ namespace BradaVia.P4Vs {
         private readonly Guid errorPaneGuid = new Guid ( "{F661E4F6-2317-448a-A792-291F7EE4DFF5}" );
         private MultiLogger logger;
         private CommandExec exec;
-        private External.PerforceCmds wrapper;
+        private External.PerforceCmds perforceCmds;
         private uint docTableCookie;
         private IVsTrackProjectDocuments2 trackDocs;
         private uint trackDocsCookie;
@@ -90,8 +90,8 @@ namespace BradaVia.P4Vs {
             logger.Add ( new OutputWindowLogger ( outputPane, ( int ) TraceLevel.Verbose, false ) );
             logger.Add ( new OutputWindowLogger ( errorPane, ( int ) TraceLevel.Error, true ) );
             exec = new CommandExec ( logger );
-            wrapper = new External.PerforceCmds ( exec, logger );
-            wrapper.CheckInstallation ();
+            perforceCmds = new External.PerforceCmds ( exec, logger );
+            perforceCmds.CheckInstallation ();
             docTable = ( IVsRunningDocumentTable ) GetService ( typeof ( SVsRunningDocumentTable ) );
             docTable.AdviseRunningDocTableEvents ( this, out docTableCookie );
             trackDocs = ( IVsTrackProjectDocuments2 ) GetService ( typeof ( SVsTrackProjectDocuments ) );
@@ -109,7 +109,7 @@ namespace BradaVia.P4Vs {
             AddItem ( ProjectItem );
         }
         private void solutionEvents_ProjectAdded ( Project project ) {
-            wrapper.AddFile ( project.FileName );
+            perforceCmds.AddFile ( project.FileName );
             ProjectItems items = project.ProjectItems;
             AddItems ( items );
         }
@@ -122,7 +122,7 @@ namespace BradaVia.P4Vs {
         private void AddItem ( ProjectItem item ) {
             for (short i = 0; i < item.FileCount; i++) {
                 string name = item.get_FileNames ( i );
-                wrapper.AddFile ( name );
+                perforceCmds.AddFile ( name );
             }
         }
         #region IVsRunningDocTableEvents3 Members
@@ -152,7 +152,7 @@ namespace BradaVia.P4Vs {
                 // to CheckAfterSave; an unchanged existing file was already handled in
                 // OnBeforeSave.
                 if ((fileSavedAs == null) || (fileSavedAs != name)) {
-                    wrapper.CheckAfterSave ( name );
+                    perforceCmds.CheckAfterSave ( name );
                 }
             }
             // Cleared after every save so a stale cookie cannot match a later, unrelated save.
@@ -174,7 +174,7 @@ namespace BradaVia.P4Vs {
             // A file not yet on disk has nothing to open for edit; fileSavedAs stays null so
             // OnAfterSave treats it as new.
             if (fi.Exists) {
-                wrapper.CheckBeforeSave ( name );
+                perforceCmds.CheckBeforeSave ( name );
                 fileSavedAs = name;
             } else {
                 fileSavedAs = null;
@@ -223,7 +223,7 @@ namespace BradaVia.P4Vs {
             if(result != DialogResult.Yes) return 0;
             foreach (var fn in items)
             {
-                wrapper.DeleteFile(fn);
+                perforceCmds.DeleteFile(fn);
             }
             return 0;
         }
@@ -242,7 +242,7 @@ namespace BradaVia.P4Vs {
             logger.WriteLine ( ( int ) TraceLevel.Off, "Got rename for {0} files.", cFiles );
             // Old and new name arrays are parallel; entry i of each describes the same file.
             for (int i = 0; i < cFiles; i++) {
-                wrapper.RenameFile ( rgszMkOldNames[ i ], rgszMkNewNames[ i ] );
+                perforceCmds.RenameFile ( rgszMkOldNames[ i ], rgszMkNewNames[ i ] );
             }
             return 0;
         }
@@ -283,7 +283,7 @@ namespace BradaVia.P4Vs {
             // Threshold 2 asks for confirmation only when two or more files are selected, since
             // each file opens its own window.
             if (CheckItemCount ( items, "diff {0} files", 2 )) {
-                items.ForEach ( wrapper.DisplayDiff );
+                items.ForEach ( perforceCmds.DisplayDiff );
             }
         }
 
@@ -291,7 +291,7 @@ namespace BradaVia.P4Vs {
         private void HistoryItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( false );
             if (CheckItemCount ( items, "get history for {0} files", 2 )) {
-                items.ForEach ( wrapper.DisplayHistory );
+                items.ForEach ( perforceCmds.DisplayHistory );
             }
         }
 
@@ -299,7 +299,7 @@ namespace BradaVia.P4Vs {
         private void WinItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( false );
             if (CheckItemCount ( items, "open p4win for {0} files", 2 )) {
-                items.ForEach ( wrapper.DisplayBrowser );
+                items.ForEach ( perforceCmds.DisplayBrowser );
             }
         }
 
@@ -308,7 +308,7 @@ namespace BradaVia.P4Vs {
             var items = GetSolutionSelection ( false );
             // Revert and delete are destructive, so even a single file needs confirmation.
             if (CheckItemCount ( items, "revert {0} files", 1 )) {
-                items.ForEach ( wrapper.Revert );
+                items.ForEach ( perforceCmds.Revert );
             }
         }
 
@@ -316,7 +316,7 @@ namespace BradaVia.P4Vs {
         private void DeleteItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( false );
             if (CheckItemCount ( items, "delete {0} files", 1 )) {
-                items.ForEach ( wrapper.DeleteFile );
+                items.ForEach ( perforceCmds.DeleteFile );
             }
         }
 
@@ -325,25 +325,25 @@ namespace BradaVia.P4Vs {
             // Edit and add act without confirmation and include child items such as dependent
             // files.
             var items = GetSolutionSelection ( true );
-            items.ForEach ( wrapper.OpenForEdit );
+            items.ForEach ( perforceCmds.OpenForEdit );
         }
 
         [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4EditTree)]
         private void EditTreeItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelectionTree ();
-            items.ForEach ( wrapper.OpenForEdit );
+            items.ForEach ( perforceCmds.OpenForEdit );
         }
         
         [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4AddTree)]
         private void AddTreeItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelectionTree ();
-            items.ForEach ( wrapper.AddFile );
+            items.ForEach ( perforceCmds.AddFile );
         }
         
         [OleCommandHandler(GuidList.guidP4VsCmdSetString, PkgCmdIDList.cmdidRunP4Add)]
         private void AddItemCallback ( object sender, EventArgs e ) {
             var items = GetSolutionSelection ( true );
-            items.ForEach ( wrapper.AddFile );
+            items.ForEach ( perforceCmds.AddFile );
         }
 
         #endregion
@@ -383,14 +383,14 @@ namespace BradaVia.P4Vs {
                 if (prj != null) {
                     result.Add ( prj.FileName );
                 } else {
-                    var item2 = hierItem.Object as ProjectItem;
-                    if (item2 != null) {
+                    var projectItem = hierItem.Object as ProjectItem;
+                    if (projectItem != null) {
                         // A project nested under a folder item is reported by its project file
                         // only.
-                        if (item2.SubProject != null) {
-                            result.Add ( item2.SubProject.FileName );
+                        if (projectItem.SubProject != null) {
+                            result.Add ( projectItem.SubProject.FileName );
                         } else {
-                            AddFilesFromItem ( result, item2, includeSubItems );
+                            AddFilesFromItem ( result, projectItem, includeSubItems );
                         }
                     } else {
                         // Selecting the solution node contributes only the solution file.
@@ -413,13 +413,13 @@ namespace BradaVia.P4Vs {
             Debug.Assert ( items != null, "items is null" );
             foreach (var item in items) {
                 UIHierarchyItem hierItem = ( UIHierarchyItem ) item;
-                var item2 = hierItem.Object as ProjectItem;
-                if (item2 != null) {
-                    if (item2.SubProject != null) {
+                var projectItem = hierItem.Object as ProjectItem;
+                if (projectItem != null) {
+                    if (projectItem.SubProject != null) {
                         // Unlike GetSolutionSelection, nested projects here bring all their items.
-                        AddProject(result, item2.SubProject);
+                        AddProject(result, projectItem.SubProject);
                     } else {
-                        AddFilesFromItem ( result, item2, true );
+                        AddFilesFromItem ( result, projectItem, true );
                     }
                 } else {
                     var solution = hierItem.Object as Solution2;

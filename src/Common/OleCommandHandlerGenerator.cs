@@ -22,7 +22,7 @@ namespace BradaVia.P4Vs.Common {
             if (mserv == null) { throw new ArgumentNullException ( "mserv" ); }
             if (target == null) { throw new ArgumentNullException ( "target" ); }
             var t = target.GetType ();
-            var h = new Dictionary<CommandID, Handler> ();
+            var handlers = new Dictionary<CommandID, Handler> ();
             // Private instance methods are included, so handlers can stay private; static methods
             // are never picked up.
             foreach (var method in t.GetMethods ( BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance )) {
@@ -32,11 +32,11 @@ namespace BradaVia.P4Vs.Common {
                         Handler handler;
                         // Exec and Query for the same ID may sit on different methods, so an
                         // existing entry is reused rather than replaced.
-                        if (h.ContainsKey ( attr.CommandID )) {
-                            handler = h[ attr.CommandID ];
+                        if (handlers.ContainsKey ( attr.CommandID )) {
+                            handler = handlers[ attr.CommandID ];
                         } else {
                             handler = new Handler ();
-                            h.Add ( attr.CommandID, handler );
+                            handlers.Add ( attr.CommandID, handler );
                         }
 
                         // If two methods claim the same ID and kind, the last one enumerated wins.
@@ -49,7 +49,7 @@ namespace BradaVia.P4Vs.Common {
                 }
             }
 
-            foreach (var pair in h) {
+            foreach (var pair in handlers) {
                 EventHandler handlerExec = null;
                 EventHandler handlerQuery = null;
                 if (pair.Value.Exec != null) {
@@ -63,8 +63,8 @@ namespace BradaVia.P4Vs.Common {
 
                 // Either handler may be null, giving a command with no invoke action or no status
                 // query.
-                var commandService = new OleMenuCommand ( handlerExec, null, handlerQuery, pair.Key );
-                mserv.AddCommand ( commandService );
+                var command = new OleMenuCommand ( handlerExec, null, handlerQuery, pair.Key );
+                mserv.AddCommand ( command );
             }
         }
     }
